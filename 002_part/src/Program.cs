@@ -308,10 +308,10 @@ internal static class WorkspaceFiles
                 content = Utf8.GetString(original);
                 if (string.IsNullOrEmpty(oldText) || newText == null) throw new ArgumentException("invalid_edit");
                 int index = content.IndexOf(oldText, StringComparison.Ordinal);
-                // The old text must occur exactly once. The second search starts after the first
-                // match, so overlapping repeats are not counted. For example, "aa" in "aaa" counts
-                // as unique.
-                if (index < 0 || content.IndexOf(oldText, index + oldText.Length, StringComparison.Ordinal) >= 0) throw new ArgumentException("edit_not_unique");
+                // The old text must occur exactly once. The second search starts one character
+                // after the first match, so overlapping repeats count too. For example, "aa" in
+                // "aaa" is not unique.
+                if (index < 0 || content.IndexOf(oldText, index + 1, StringComparison.Ordinal) >= 0) throw new ArgumentException("edit_not_unique");
                 content = content.Substring(0, index) + newText + content.Substring(index + oldText.Length);
             }
             if (content == null && method != "write_binary") throw new ArgumentException("content_required");
