@@ -69,7 +69,7 @@ internal static class WorkspaceFiles
         {
             try
             {
-                string drive = Path.GetPathRoot(Root), current = drive;
+                string drive = Path.GetPathRoot(directory), current = drive;
                 foreach (string part in directory.Substring(drive.Length).Split('\\'))
                 {
                     current = Path.Combine(current, part);
