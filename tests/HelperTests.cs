@@ -26,13 +26,15 @@ public class HelperTests
 
     static string Quoted(string value) => JsonSerializer.Serialize(value);
 
+    // "aGVsbG8=" sealed under scope "me" and context "token", as a JSON string.
+    static string Sealed() => Quoted(Run("003_part", "Secrets", """{"method":"seal","scope":"me","context":"token","value":"aGVsbG8="}""").Answer.GetProperty("value").GetString()!);
+
     [Fact]
     public void SealThenUnsealGivesTheValueBack()
     {
-        var (sealedAnswer, _) = Run("003_part", "Secrets", """{"method":"seal","scope":"me","context":"token","value":"aGVsbG8="}""");
-        var sealedValue = sealedAnswer.GetProperty("value").GetString()!;
-        Assert.NotEqual("aGVsbG8=", sealedValue);
-        var (answer, exit) = Run("003_part", "Secrets", $$"""{"method":"unseal","scope":"me","context":"token","value":{{Quoted(sealedValue)}}}""");
+        var sealedValue = Sealed();
+        Assert.NotEqual("\"aGVsbG8=\"", sealedValue);
+        var (answer, exit) = Run("003_part", "Secrets", $$"""{"method":"unseal","scope":"me","context":"token","value":{{sealedValue}}}""");
         Assert.Equal(0, exit);
         Assert.Equal("aGVsbG8=", answer.GetProperty("value").GetString());
     }
@@ -40,8 +42,7 @@ public class HelperTests
     [Fact]
     public void UnsealUnderAnotherContextFails()
     {
-        var (sealedAnswer, _) = Run("003_part", "Secrets", """{"method":"seal","scope":"me","context":"token","value":"aGVsbG8="}""");
-        var (answer, exit) = Run("003_part", "Secrets", $$"""{"method":"unseal","scope":"me","context":"other","value":{{Quoted(sealedAnswer.GetProperty("value").GetString()!)}}}""");
+        var (answer, exit) = Run("003_part", "Secrets", $$"""{"method":"unseal","scope":"me","context":"other","value":{{Sealed()}}}""");
         Assert.Equal(70, exit);
         Assert.False(answer.GetProperty("ok").GetBoolean());
         Assert.Equal("secure_storage_unavailable", answer.GetProperty("code").GetString());
