@@ -173,10 +173,11 @@ internal static class HostRunner {
       var pendingMarker = "";
       var decodeRemainder = "";
       // CreateNew fails if this scope directory already holds an archive, so an earlier run is
-      // never overwritten.
+      // never overwritten. The pipe stream is opened first, so that failure still closes the read
+      // handle and the child is not left blocked on a full pipe.
+      using (var stream = new FileStream(new Microsoft.Win32.SafeHandles.SafeFileHandle(handle, true), FileAccess.Read, 4096, false))
       using (var archive = outputRoot == null ? null : new BinaryWriter(new FileStream(Path.Combine(outputRoot, channel + ".tada"), FileMode.CreateNew, FileAccess.Write, FileShare.Read)))
       using (var index = outputRoot == null ? null : new BinaryWriter(new FileStream(Path.Combine(outputRoot, channel + ".index"), FileMode.CreateNew, FileAccess.Write, FileShare.Read)))
-      using (var stream = new FileStream(new Microsoft.Win32.SafeHandles.SafeFileHandle(handle, true), FileAccess.Read, 4096, false))
       using (var reader = new StreamReader(stream, new UTF8Encoding(false, false))) {
         var characters = new char[2048]; var archived = 0;
         int read;
