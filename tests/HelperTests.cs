@@ -12,9 +12,9 @@ public class HelperTests
     // An empty folder, shared: no test writes to it.
     static readonly string Root = Directory.CreateTempSubdirectory().FullName;
 
-    static (JsonElement Answer, int Exit) Run(string part, string name, string request)
+    static (JsonElement Answer, int Exit) Run(string name, string request)
     {
-        var exe = Path.Combine(Top, part, "bin", Configuration, "net48", name + ".exe");
+        var exe = Path.Combine(Top, name, "bin", Configuration, "net48", name + ".exe");
         var start = new ProcessStartInfo("mono", $"\"{exe}\"") { RedirectStandardInput = true, RedirectStandardOutput = true };
         using var process = Process.Start(start)!;
         process.StandardInput.WriteLine(request);
@@ -27,14 +27,14 @@ public class HelperTests
     static string Quoted(string value) => JsonSerializer.Serialize(value);
 
     // "aGVsbG8=" sealed under scope "me" and context "token", as a JSON string.
-    static string Sealed() => Quoted(Run("003_part", "Secrets", """{"method":"seal","scope":"me","context":"token","value":"aGVsbG8="}""").Answer.GetProperty("value").GetString()!);
+    static string Sealed() => Quoted(Run("Secrets", """{"method":"seal","scope":"me","context":"token","value":"aGVsbG8="}""").Answer.GetProperty("value").GetString()!);
 
     [Fact]
     public void SealThenUnsealGivesTheValueBack()
     {
         var sealedValue = Sealed();
         Assert.NotEqual("\"aGVsbG8=\"", sealedValue);
-        var (answer, exit) = Run("003_part", "Secrets", $$"""{"method":"unseal","scope":"me","context":"token","value":{{sealedValue}}}""");
+        var (answer, exit) = Run("Secrets", $$"""{"method":"unseal","scope":"me","context":"token","value":{{sealedValue}}}""");
         Assert.Equal(0, exit);
         Assert.Equal("aGVsbG8=", answer.GetProperty("value").GetString());
     }
@@ -42,7 +42,7 @@ public class HelperTests
     [Fact]
     public void UnsealUnderAnotherContextFails()
     {
-        var (answer, exit) = Run("003_part", "Secrets", $$"""{"method":"unseal","scope":"me","context":"other","value":{{Sealed()}}}""");
+        var (answer, exit) = Run("Secrets", $$"""{"method":"unseal","scope":"me","context":"other","value":{{Sealed()}}}""");
         Assert.Equal(70, exit);
         Assert.False(answer.GetProperty("ok").GetBoolean());
         Assert.Equal("secure_storage_unavailable", answer.GetProperty("code").GetString());
@@ -51,7 +51,7 @@ public class HelperTests
     [Fact]
     public void ReadOutputOfAnEmptyOutputFolder()
     {
-        var (answer, exit) = Run("001_part", "HostRunner", $$"""{"permission":"full-access","method":"read_output","outputRoot":{{Quoted(Root)}},"outputScope":"s","channel":"stdout","offset":0,"limit":100}""");
+        var (answer, exit) = Run("HostRunner", $$"""{"permission":"full-access","method":"read_output","outputRoot":{{Quoted(Root)}},"outputScope":"s","channel":"stdout","offset":0,"limit":100}""");
         Assert.Equal(0, exit);
         Assert.True(answer.GetProperty("ok").GetBoolean());
         Assert.Equal("", answer.GetProperty("value").GetProperty("content").GetString());
@@ -67,7 +67,7 @@ public class HelperTests
     [InlineData("""{"permission":"full-access","method":"read_output","outputRoot":"ROOT","outputScope":"s","channel":"stdout","offset":0,"limit":0}""", "read_range_invalid")]
     public void HostRunnerRefusesBadRequests(string request, string message)
     {
-        var (answer, exit) = Run("001_part", "HostRunner", request.Replace("ROOT", Root));
+        var (answer, exit) = Run("HostRunner", request.Replace("ROOT", Root));
         Assert.Equal(1, exit);
         Assert.False(answer.GetProperty("ok").GetBoolean());
         Assert.Equal(message, answer.GetProperty("message").GetString());
@@ -84,7 +84,7 @@ public class HelperTests
     [InlineData("""{"method":"delete","root":"ROOT"}""", "unknown_method")]
     public void WorkspaceFilesRefusesBadRequests(string request, string error)
     {
-        var (answer, exit) = Run("002_part", "WorkspaceFiles", request.Replace("ROOT", Root));
+        var (answer, exit) = Run("WorkspaceFiles", request.Replace("ROOT", Root));
         Assert.Equal(70, exit);
         Assert.False(answer.GetProperty("ok").GetBoolean());
         Assert.Equal(error, answer.GetProperty("error").GetString());
