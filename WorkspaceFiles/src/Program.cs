@@ -231,7 +231,7 @@ internal static class WorkspaceFiles
         Root = Path.GetFullPath(StringOf(request, "root")).TrimEnd('\\');
         if (Root.StartsWith(@"\\") || Root.Length < 4 || !Directory.Exists(Root)) throw new ArgumentException("workspace_invalid");
         foreach (var special in new[] { Environment.SpecialFolder.Windows, Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86, Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolder.ApplicationData, Environment.SpecialFolder.LocalApplicationData })
-        { string protected_path = Environment.GetFolderPath(special); if (!string.IsNullOrEmpty(protected_path) && Inside(Root, protected_path.TrimEnd('\\'))) throw new ArgumentException("workspace_denied"); }
+        { string protectedPath = Environment.GetFolderPath(special); if (!string.IsNullOrEmpty(protectedPath) && Inside(Root, protectedPath.TrimEnd('\\'))) throw new ArgumentException("workspace_denied"); }
         string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         if (!string.IsNullOrEmpty(profile))
         {
@@ -242,11 +242,11 @@ internal static class WorkspaceFiles
         }
         // Deny roots come from the request and are normalised the same way as Root so Inside
         // compares like with like.
-        Denied = new List<string>(); object paths; if (request.TryGetValue("denyRoots", out paths)) foreach (object path in (IEnumerable)paths) Denied.Add(Path.GetFullPath((string)path).TrimEnd('\\'));
+        Denied = new List<string>(); object value; if (request.TryGetValue("denyRoots", out value)) foreach (object path in (IEnumerable)value) Denied.Add(Path.GetFullPath((string)path).TrimEnd('\\'));
         if (Denied.Any(deniedRoot => Inside(Root, deniedRoot))) throw new ArgumentException("workspace_denied");
         string method = StringOf(request, "method");
         // The path is resolved before dispatch, so even git methods reject a denied path.
-        string path0 = Resolve(StringOf(request, "path", "."));
+        string target = Resolve(StringOf(request, "path", "."));
         if (method == "git_snapshot") return GitSnapshot(request);
         if (method == "git_filter")
         {
@@ -261,29 +261,29 @@ internal static class WorkspaceFiles
             }
             return new { paths = allowed };
         }
-        if (method == "list") return new { entries = List(path0) };
+        if (method == "list") return new { entries = List(target) };
         if (method == "open" || method == "reveal")
         {
-            using (new DirectoryGuard(Path.GetDirectoryName(path0))) {
-            byte[] opened = Read(path0, 20 * 1024 * 1024);
+            using (new DirectoryGuard(Path.GetDirectoryName(target))) {
+            byte[] opened = Read(target, 20 * 1024 * 1024);
             // Opening requires the hash from a prior read, so the shell opens exactly the bytes
             // the caller saw.
             if (!Digest(opened).Equals(StringOf(request, "expectedSha256"), StringComparison.OrdinalIgnoreCase)) throw new IOException("file_changed");
             string[] allowed = new[] { ".txt", ".md", ".csv", ".docx", ".xlsx", ".pdf" };
-            if (!allowed.Contains(Path.GetExtension(path0).ToLowerInvariant())) throw new ArgumentException("format_not_supported");
-            IntPtr handle = method == "open" ? ShellExecute(IntPtr.Zero, "open", path0, null, Path.GetDirectoryName(path0), 1) : ShellExecute(IntPtr.Zero, "open", "explorer.exe", "/select,\"" + path0 + "\"", null, 1);
+            if (!allowed.Contains(Path.GetExtension(target).ToLowerInvariant())) throw new ArgumentException("format_not_supported");
+            IntPtr handle = method == "open" ? ShellExecute(IntPtr.Zero, "open", target, null, Path.GetDirectoryName(target), 1) : ShellExecute(IntPtr.Zero, "open", "explorer.exe", "/select,\"" + target + "\"", null, 1);
             // ShellExecute returns a value of 32 or less on failure.
             if (handle.ToInt64() <= 32) throw new IOException("open_failed"); return new { opened = true };
             }
         }
-        if (method == "read_binary") { using (new DirectoryGuard(Path.GetDirectoryName(path0))) { byte[] bytes = Read(path0, 20 * 1024 * 1024); return new { base64 = Convert.ToBase64String(bytes), sha256 = Digest(bytes), size = bytes.Length }; } }
+        if (method == "read_binary") { using (new DirectoryGuard(Path.GetDirectoryName(target))) { byte[] bytes = Read(target, 20 * 1024 * 1024); return new { base64 = Convert.ToBase64String(bytes), sha256 = Digest(bytes), size = bytes.Length }; } }
         if (method == "read")
         {
-            using (new DirectoryGuard(Path.GetDirectoryName(path0))) {
+            using (new DirectoryGuard(Path.GetDirectoryName(target))) {
             // A NUL character is taken as a sign of binary content.
-            byte[] bytes = Read(path0); string text = Utf8.GetString(bytes); if (text.Contains("\0")) throw new ArgumentException("binary_file");
-            int offset = request.TryGetValue("offset", out paths) ? Math.Max(0, Convert.ToInt32(paths)) : 0;
-            int limit = request.TryGetValue("limit", out paths) ? Math.Max(1, Math.Min(200000, Convert.ToInt32(paths))) : 100000;
+            byte[] bytes = Read(target); string text = Utf8.GetString(bytes); if (text.Contains("\0")) throw new ArgumentException("binary_file");
+            int offset = request.TryGetValue("offset", out value) ? Math.Max(0, Convert.ToInt32(value)) : 0;
+            int limit = request.TryGetValue("limit", out value) ? Math.Max(1, Math.Min(200000, Convert.ToInt32(value))) : 100000;
             // Offset and take count UTF-16 characters of the decoded text, not bytes. An offset
             // past the end yields empty content.
             offset = Math.Min(offset, text.Length); int take = Math.Min(limit, text.Length - offset);
@@ -292,9 +292,9 @@ internal static class WorkspaceFiles
         }
         if (method == "write" || method == "edit" || method == "write_binary")
         {
-            using (new DirectoryGuard(Path.GetDirectoryName(path0), true)) {
-            if (path0.Equals(Root, StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("path_denied");
-            bool existed = File.Exists(path0); byte[] original = existed ? Read(path0, method == "write_binary" ? 20 * 1024 * 1024 : MaxFile) : new byte[0];
+            using (new DirectoryGuard(Path.GetDirectoryName(target), true)) {
+            if (target.Equals(Root, StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("path_denied");
+            bool existed = File.Exists(target); byte[] original = existed ? Read(target, method == "write_binary" ? 20 * 1024 * 1024 : MaxFile) : new byte[0];
             // An existing file can only be overwritten by a caller that presents the hash of its
             // current bytes. A hash given for a file that does not exist means the caller's view
             // is stale.
@@ -320,7 +320,7 @@ internal static class WorkspaceFiles
             // The associated data binds the encrypted journal to the account, the workspace and
             // the file path. Unprotect needs exactly the same string, so a backup cannot be
             // restored under another scope or path.
-            Directory.CreateDirectory(backupRoot); string backupId = Guid.NewGuid().ToString("N"); string account = StringOf(request, "accountScope"); if (string.IsNullOrEmpty(account)) throw new ArgumentException("account_scope_required"); byte[] aad = Utf8.GetBytes("ELNEREX-Agent-backup-v1:" + account + ":" + Root + ":" + path0); byte[] journal = Utf8.GetBytes(Json.Serialize(new { path = path0, existed, content = Convert.ToBase64String(original) }));
+            Directory.CreateDirectory(backupRoot); string backupId = Guid.NewGuid().ToString("N"); string account = StringOf(request, "accountScope"); if (string.IsNullOrEmpty(account)) throw new ArgumentException("account_scope_required"); byte[] aad = Utf8.GetBytes("ELNEREX-Agent-backup-v1:" + account + ":" + Root + ":" + target); byte[] journal = Utf8.GetBytes(Json.Serialize(new { path = target, existed, content = Convert.ToBase64String(original) }));
             // The backup is written before the target is touched, so every replaced or created
             // file has a journal first. A new file is journaled with existed false and empty
             // content.
@@ -328,16 +328,16 @@ internal static class WorkspaceFiles
             // The temp file sits in the same directory as the target so the final move stays on
             // one volume. Its name begins with the prefix that CheckName refuses, so it never
             // appears in listings or paths.
-            string temp = Path.Combine(Path.GetDirectoryName(path0), ".elnerex-write-" + Guid.NewGuid().ToString("N") + ".tmp");
+            string temp = Path.Combine(Path.GetDirectoryName(target), ".elnerex-write-" + Guid.NewGuid().ToString("N") + ".tmp");
             try { using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough)) { output.Write(final, 0, final.Length); output.Flush(true); }
                 // The original is re-read and re-hashed just before the swap. A change made after
                 // the first read, while the backup and temp file were being written, aborts the
                 // write instead of being silently overwritten.
-                if (existed) { if (!Digest(Read(path0, method == "write_binary" ? 20 * 1024 * 1024 : MaxFile)).Equals(expected, StringComparison.OrdinalIgnoreCase)) throw new IOException("file_changed"); }
-                else if (File.Exists(path0) || Directory.Exists(path0)) throw new IOException("file_changed");
+                if (existed) { if (!Digest(Read(target, method == "write_binary" ? 20 * 1024 * 1024 : MaxFile)).Equals(expected, StringComparison.OrdinalIgnoreCase)) throw new IOException("file_changed"); }
+                else if (File.Exists(target) || Directory.Exists(target)) throw new IOException("file_changed");
                 // Replace-existing plus write-through, so the target holds either the old bytes or
                 // the new ones, never a partial file.
-                if (!MoveFileEx(temp, path0, 0x1 | 0x8)) throw new IOException("atomic_write_failed");
+                if (!MoveFileEx(temp, target, 0x1 | 0x8)) throw new IOException("atomic_write_failed");
                 return new { sha256 = Digest(final), size = final.Length, backupId, existed, content = method != "write_binary" && original.Length <= 65536 ? Utf8.GetString(original) : null }; }
             finally { if (File.Exists(temp)) File.Delete(temp); }
         }
@@ -345,7 +345,7 @@ internal static class WorkspaceFiles
         if (method == "search")
         {
             string query = StringOf(request, "query"); if (string.IsNullOrEmpty(query) || query.Length > 1000) throw new ArgumentException("invalid_query");
-            var matches = new List<object>(); var queue = new Queue<string>(); queue.Enqueue(path0); int scanned = 0; long bytes = 0; int expanded = 0;
+            var matches = new List<object>(); var queue = new Queue<string>(); queue.Enqueue(target); int scanned = 0; long bytes = 0; int expanded = 0;
             while (queue.Count > 0 && scanned < 500 && bytes < 20 * 1024 * 1024 && matches.Count < 100 && expanded++ < 200)
             {
                 string current = queue.Dequeue();
